@@ -66,14 +66,14 @@ namespace Torritix.Obviria.UpdateClient
             _UpdateInvoker.Dispose();
         }
 
-        public Stream GetActivityLog(TimeRange timeRange, Language language, LogFormat logFormat = LogFormat.Raw,
-          PackageType packageType = PackageType.SmartAgent)
+        public Stream GetActivityLog(TimeRange timeRange, Language language, LogFormat logFormat = LogFormat.Csv,
+          PackageType packageType = PackageType.MachineSpecificLogs)
         {
             return InvokeUpdateService((update) => update.GetActivityLog(_ApplicationInfo, timeRange, language,
                                         logFormat, packageType));
         }
 
-        public Stream GetLogPackage(PackageType packageType = PackageType.Support)
+        public Stream GetLogPackage(PackageType packageType = PackageType.DriverPackCab)
         {
             return InvokeUpdateService((update) => update.GetLogPackage(packageType));
         }
