@@ -16,8 +16,6 @@ namespace Torritix.Obviria.UpdateClient.Tests
     /// </summary>
     public class OperationTests : ServiceTest
     {
-        private static readonly CancellationToken None = CancellationToken.None;
-
         private static readonly List<TorritixUpdatePackageInfo> ServicePackage = new List<TorritixUpdatePackageInfo>
         {
             new TorritixUpdatePackageInfo { ComponentId = UpdateService.ServiceComponentId, Name = "Update Service", Version = "5.1.0" }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.ServiceShell.Core;
 using Torritix.Obviria.Update;
@@ -18,6 +19,8 @@ namespace Torritix.Obviria.UpdateClient.Tests
     /// </summary>
     public abstract class ServiceTest : IDisposable
     {
+        protected static readonly CancellationToken None = CancellationToken.None;
+
         protected readonly string DataFolder = Directory.CreateTempSubdirectory("update-tests-").FullName;
         protected readonly UpdateService Service;
         protected readonly IUpdateClient Client = new UpdateClient(new ApplicationInfo("Tests"));

@@ -15,8 +15,6 @@ namespace Torritix.Obviria.UpdateClient.Tests
     /// </summary>
     public class UpdateJobTests : ServiceTest
     {
-        private static readonly CancellationToken None = CancellationToken.None;
-
         private static string ReadAll(Stream stream)
         {
             using (var reader = new StreamReader(stream))

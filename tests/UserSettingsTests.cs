@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.UserSettings.Configuration;
@@ -88,11 +87,11 @@ namespace Torritix.Obviria.UpdateClient.Tests
             Settings.UpdateFilter.UpdateType.IsDriverSelected = true;
             Settings.UpdateFilter.UpdateType.IsUpdateTypeOtherSelected = true;
 
-            ExtendedApplicableUpdatesData scan = await Client.GetApplicableUpdatesDataAsync(CancellationToken.None, filter: UserSettingsBuilder.UserCustomizedFilter);
+            ExtendedApplicableUpdatesData scan = await Client.GetApplicableUpdatesDataAsync(None, filter: UserSettingsBuilder.UserCustomizedFilter);
             Assert.Equal(new[] { "audio-driver", "wifi-driver" }, Ids(scan.Updates));
 
             Settings.UpdateFilter.UpdateType.IsDriverSelected = false;
-            ApplicableUpdatesData ignoringIsv = await Client.GetApplicableUpdatesIncludeIsvIgnoreDataAsync(CancellationToken.None, filter: UserSettingsBuilder.UserCustomizedFilter);
+            ApplicableUpdatesData ignoringIsv = await Client.GetApplicableUpdatesIncludeIsvIgnoreDataAsync(None, filter: UserSettingsBuilder.UserCustomizedFilter);
             Assert.Empty(ignoringIsv.Updates);
         }
     }
