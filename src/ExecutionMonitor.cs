@@ -252,10 +252,12 @@ namespace Torritix.Obviria.UpdateClient
                     _OperationProgressChangedEventHandler = null;
                 }
 
-                // Detaches itself so later stop events cannot set a signal whose handle may
-                // already be disposed by the waiter.
+                // Detaches itself and the state handler so later events cannot set a signal whose
+                // handle may already be disposed by the waiter.
                 _Monitor.StopOperationEvent -= _StopOperationEventHandler;
                 _StopOperationEventHandler = null;
+                _Monitor.StateChangedEvent -= _ServiceStateChangedEventHandler;
+                _ServiceStateChangedEventHandler = null;
 
                 _StopOperationEvent.Set();
             }
@@ -277,6 +279,8 @@ namespace Torritix.Obviria.UpdateClient
 
                     _Monitor.StateChangedEvent -= _ServiceStateChangedEventHandler;
                     _ServiceStateChangedEventHandler = null;
+                    _Monitor.StopOperationEvent -= _StopOperationEventHandler;
+                    _StopOperationEventHandler = null;
                     _StopOperationEvent.Set();
                 }
                 else if (ServiceStateMonitor.IsSelfOrChainedUpdate(e.NewState) && _ProgressCallback != null)

@@ -119,6 +119,17 @@ namespace Torritix.Obviria.UpdateClient.Tests
             ExtendedApplicableUpdatesData monitored = await OtherClient.MonitorCurrentOperationProgressAsync<ExtendedApplicableUpdatesData>(null, None);
             Assert.Equal((await scan).OperationId, monitored.OperationId);
 
+            // A scheduled operation ends on the change to available; the stop event that follows
+            // is held back until the monitor is done and must not reach it.
+            Client.SetScheduledAction(true);
+            scan = Client.GetApplicableUpdatesDataAsync(None, extendedParameters: new Dictionary<string, object> { ["IS_SCHEDULED_ACTION"] = true });
+            Task<ExtendedApplicableUpdatesData> joined = null;
+            EventHandler<string> slowHandler = (sender, id) => SpinWait.SpinUntil(() => joined.IsCompleted, 5000);
+            StateMonitorFactory.GetInstance().StopOperationEvent += slowHandler;
+            joined = OtherClient.MonitorCurrentOperationProgressAsync<ExtendedApplicableUpdatesData>(null, None);
+            Assert.Equal((await scan).OperationId, (await joined).OperationId);
+            StateMonitorFactory.GetInstance().StopOperationEvent -= slowHandler;
+
             Task<ExtendedUpdatesApplyResult> apply = Client.ApplyUpdatesAsync(ServicePackage, None);
             Assert.True(SpinWait.SpinUntil(() => StateMonitorFactory.GetInstance().IsBlocked, 5000));
             var progress = new ProgressLog();
