@@ -103,7 +103,7 @@ namespace Torritix.Obviria.UpdateClient
 
                 if (_ProgressCallback != null)
                 {
-                    _OperationProgressChangedEventHandler = new EventHandler<OperationProgressChangedEventArgs>(OnProgessChanged);
+                    _OperationProgressChangedEventHandler = new EventHandler<OperationProgressChangedEventArgs>(OnProgressChanged);
                     _Monitor.ProgressChangedEvent += _OperationProgressChangedEventHandler;
                 }
 
@@ -173,7 +173,7 @@ namespace Torritix.Obviria.UpdateClient
 
                     if (_ProgressCallback != null)
                     {
-                        _OperationProgressChangedEventHandler = new EventHandler<OperationProgressChangedEventArgs>(OnProgessChanged);
+                        _OperationProgressChangedEventHandler = new EventHandler<OperationProgressChangedEventArgs>(OnProgressChanged);
                         _Monitor.ProgressChangedEvent += _OperationProgressChangedEventHandler;
                     }
                 }
@@ -184,7 +184,7 @@ namespace Torritix.Obviria.UpdateClient
 
                     if (_ProgressCallback != null)
                     {
-                        _OperationProgressChangedEventHandler = new EventHandler<OperationProgressChangedEventArgs>(OnProgessChanged);
+                        _OperationProgressChangedEventHandler = new EventHandler<OperationProgressChangedEventArgs>(OnProgressChanged);
                         _Monitor.ProgressChangedEvent += _OperationProgressChangedEventHandler;
                     }
                 }
@@ -216,7 +216,7 @@ namespace Torritix.Obviria.UpdateClient
 
         #region Private Methods
 
-        private void OnProgessChanged(object sender, OperationProgressChangedEventArgs e)
+        private void OnProgressChanged(object sender, OperationProgressChangedEventArgs e)
         {
             lock (_Lock)
             {
