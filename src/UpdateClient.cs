@@ -116,8 +116,8 @@ namespace Torritix.Obviria.UpdateClient
           ProxyInfo proxyCredentials = null, Uri catalogLocation = null, Dictionary<string, object> extendedParameters = null, bool overrideState = false)
         {
             // The predicate is turned into an expression node so it can be passed to the service
-            // call. The cast picks the Expression overload of the extension.
-            var filterExpressionNode = ((Expression)filter).ToExpressionNode();
+            // call.
+            var filterExpressionNode = filter.ToExpressionNode();
             // When the parameter yields no valid value, including when the dictionary is null, the
             // call counts as unscheduled.
             bool isScheduledAction = ExtendedParameters.GetValidExtendedParameter("IS_SCHEDULED_ACTION", extendedParameters) ?? false;
@@ -154,7 +154,7 @@ namespace Torritix.Obviria.UpdateClient
           IProgress<OperationProgress> progress = null, Expression<Predicate<SoftwareComponentFilter>> filter = null,
           ProxyInfo proxyCredentials = null, Uri catalogLocation = null)
         {
-            var filterExpressionNode = ((Expression)filter).ToExpressionNode();
+            var filterExpressionNode = filter.ToExpressionNode();
 
             return ExecuteOperation<ApplicableUpdatesData>(cancellationToken,
                                                            progress,
