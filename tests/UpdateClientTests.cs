@@ -11,9 +11,9 @@ using Xunit;
 namespace Torritix.Obviria.UpdateClient.Tests
 {
     /// <summary>
-    /// Each job of IUpdateClient against the stand-in service and the sample data.
+    /// The calls of IUpdateClient against the stand-in service and the sample data.
     /// </summary>
-    public class UpdateJobTests : ServiceTest
+    public class UpdateClientTests : ServiceTest
     {
         private static string ReadAll(Stream stream)
         {
